@@ -1054,6 +1054,7 @@ namespace WindowsApplication1
             // Opening the port attaches the handler once. The write sequence detaches it and
             // attaches it again when it finishes.
             rs232.DataReceived += new SerialDataReceivedEventHandler(incommingData);
+            SerialDataPoller.Start(rs232);
         }
 
         public void breakConnectionWithSystem()
@@ -1151,8 +1152,10 @@ namespace WindowsApplication1
                 changeButton12Enable(false);
                 // Waits, then discards any pending input so that stale bytes do not count toward
                 // the 1686 expected. "o" asks the device to send its data.
+                // Mono's ReadExisting blocks while nothing is pending, so it runs only when
+                // something is.
                 Thread.Sleep(500);
-                rs232.ReadExisting();
+                if (rs232.BytesToRead > 0) rs232.ReadExisting();
                 receivingDataCounter = 0;
 
                 // Assumes receive_buffer holds at least 6000 bytes.
