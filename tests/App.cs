@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,7 @@ namespace Tests
         private readonly Thread ui;
         private Process socat, device;
         private readonly BlockingCollection<string> deviceLines = new BlockingCollection<string>();
+        private readonly List<IAsyncResult> clicks = new List<IAsyncResult>();
 
         public App()
         {
@@ -34,6 +36,7 @@ namespace Tests
                 Window.Shown += delegate { shown.Set(); };
                 Application.Run(Window);
             });
+            ui.IsBackground = true;
             ui.Start();
             Assert.True(shown.Wait(20000), "the main window did not show");
         }
@@ -74,11 +77,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Clicks without waiting, since a click may open a modal message box.
+        /// Clicks without waiting, since a click may open a modal message box; Answer waits for it.
         /// </summary>
         public void Click(Action click)
         {
-            Window.BeginInvoke(click);
+            clicks.Add(Window.BeginInvoke(click));
         }
 
         public Form2 COMWindow()
@@ -99,11 +102,11 @@ namespace Tests
         {
             Click(delegate { Window.toolStripButton1.PerformClick(); });
             Form2 COMWindow = this.COMWindow();
-            COMWindow.BeginInvoke((MethodInvoker)delegate
+            clicks.Add(COMWindow.BeginInvoke((MethodInvoker)delegate
             {
                 COMWindow.comboBox1.Text = Port;
                 COMWindow.button1.PerformClick();
-            });
+            }));
             return COMWindow;
         }
 
@@ -118,7 +121,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits for the message box, presses its OK button as a user does and returns its text.
+        /// Waits for the message box, presses its OK button as a user does, waits for the clicks
+        /// that may have shown it to return, and returns its text.
         /// </summary>
         public string Answer(int timeoutSeconds = 30)
         {
@@ -130,6 +134,7 @@ namespace Tests
                     string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
                     box.Invoke((MethodInvoker)delegate { box.Controls.OfType<Button>().First().PerformClick(); });
                     while (openForms().Contains(box)) Thread.Sleep(20);
+                    foreach (IAsyncResult click in clicks) click.AsyncWaitHandle.WaitOne(10000);
                     return text;
                 }
                 Thread.Sleep(50);
@@ -159,7 +164,7 @@ namespace Tests
                 Window.closeBlock = false;
                 Window.Close();
             });
-            ui.Join();
+            Assert.True(ui.Join(20000), "the main window did not close");
             foreach (Process process in new[] { device, socat })
             {
                 if (process != null && !process.HasExited) process.Kill();
