@@ -429,16 +429,17 @@ namespace WindowsApplication1
                 //WYSYLANIE DANYCH
                 if (sendingData == true)
                 {              
-                    // Polls ReadByte directly until the device answers 0x61 or 40 tries pass. Each
-                    // ReadByte blocks until a byte arrives because no read timeout is set in
-                    // openPort, so the 40-try limit only counts bytes that do arrive.
+                    // Polls every 100 ms until the device answers this field with 0x61 or 40 tries
+                    // pass. ReadByte runs only when a byte is waiting, since no read timeout is set
+                    // in openPort and it would wait for ever.
                     if (waitForACK == true)
                     {           
                                             
                         timeOutCounter = 0;
+                        connectionByte = 0x00;
                         while (connectionByte != 0x61)
                         {
-                            connectionByte = (byte)rs232.ReadByte();
+                            if (rs232.BytesToRead > 0) connectionByte = (byte)rs232.ReadByte();
                             timeOutCounter++;
                             Thread.Sleep(100);
 
@@ -1188,7 +1189,7 @@ namespace WindowsApplication1
 
         /// <summary>
         /// Resets every handshake and transfer flag, zeroes the checksum and the receive buffer,
-        /// and closes the port. It does not reset connectionStatus.
+        /// and closes the port. connectionStatus goes back to 0.
         /// </summary>
         public void rs232CleanUpAll()
         {
@@ -1205,6 +1206,7 @@ namespace WindowsApplication1
             waitForCOnnectionCounter = 0;
             waitForConnection = false;
             HomeCRC[0] = 0;
+            connectionStatus = 0;
             UpdateMainWindowStatus("Nie połączony");
             receivingDataCounter = 0;
             for (int i = 0; i < 6000; i++)
@@ -1224,7 +1226,7 @@ namespace WindowsApplication1
         {
             if (receivingData)
             {
-                if (rs232.BytesToRead >= 281) { 
+                while (rs232.BytesToRead >= 281) { 
                     rs232.Read(MainWindow.Config.receive_buffer, receivingDataCounter, 281);                    
                     receivingDataCounter = receivingDataCounter + 281; 
                 }

@@ -71,6 +71,14 @@ namespace Tests
             throw new TimeoutException("the device stand-in did not print " + prefix);
         }
 
+        /// <summary>
+        /// Stops the stand-in, as a device does that goes quiet; the pty stays open.
+        /// </summary>
+        public void StopDevice()
+        {
+            device.Kill();
+        }
+
         public void Do(Action action)
         {
             Window.Invoke(action);

@@ -77,6 +77,13 @@ namespace Tests
                 app.Click(delegate { w.button18.PerformClick(); });
                 Assert.Equal("Odczytano dane z ukladu", app.Answer());
                 Assert.Equal(new object[] { "112", "", "603111222", 129m, 513m, 200m, 2m, "Połączony" }, editors(app));
+
+                // The device goes quiet after the first field: the write waits for the next
+                // acknowledgement, gives up and says so.
+                app.Click(delegate { w.button12.PerformClick(); });
+                app.DeviceSays("received field 1");
+                app.StopDevice();
+                Assert.StartsWith("Nie wykryto urządzenia.", app.Answer());
             }
         }
 

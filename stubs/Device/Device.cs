@@ -106,6 +106,7 @@ namespace DeviceStandIn
                     fields[f][i] = (byte)received.Take();
                     sum += fields[f][i];
                 }
+                Console.WriteLine("received field " + (f + 1));
             }
             readHeader();
             int checksum = received.Take();
