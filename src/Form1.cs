@@ -152,7 +152,7 @@ namespace WindowsApplication1
         {
             if (Form2Open) return;
             Form2 COMWindow = new Form2(this);
-            mainThread.setCOMWIndowHandler(COMWindow);
+            mainThread.setCOMWindowHandler(COMWindow);
             Form2Open = true;
             COMWindow.Show(this);
         }

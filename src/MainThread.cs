@@ -18,8 +18,8 @@ namespace WindowsApplication1
     {
         delegate void AlwaysOnTopDelegate(bool val);
         delegate void IntParameterDelegate(int value);
-        delegate void ButtonBlinkDelagete(bool val);
-        delegate void ButtonEnableDelagete(bool val);
+        delegate void ButtonBlinkDelegate(bool val);
+        delegate void ButtonEnableDelegate(bool val);
         delegate void StringParameterDelegate(string value);
         delegate void SetTextCallback(string text);
         delegate void NoParamDelegate();
@@ -44,7 +44,7 @@ namespace WindowsApplication1
         private SerialPort rs232;
         private bool threadCond;
         private bool waitForConnection = false;
-        private int waitForCOnnectionCounter = 0;
+        private int waitForConnectionCounter = 0;
         private byte connectionByte = 0x00;
 
         
@@ -85,7 +85,7 @@ namespace WindowsApplication1
         private string recString = "";
         public bool receivingData = false;
         /// <summary>
-        /// Counts received bytes. incommingData advances it in 281-byte blocks, and the read counts
+        /// Counts received bytes. incomingData advances it in 281-byte blocks, and the read counts
         /// as complete at 1686, which is six blocks.
         /// </summary>
         private int receivingDataCounter;
@@ -111,7 +111,7 @@ namespace WindowsApplication1
         {
             if (MainWindow.toolStrip1.InvokeRequired)
             {
-                ButtonBlinkDelagete d = new ButtonBlinkDelagete(changeBlink);
+                ButtonBlinkDelegate d = new ButtonBlinkDelegate(changeBlink);
                 // Skips the blink during window shutdown, because Invoke on a disposed form
                 // throws. The catch below absorbs the case where disposal begins after these
                 // checks.
@@ -152,7 +152,7 @@ namespace WindowsApplication1
         {
             if (MainWindow.button12.InvokeRequired)
             {
-                ButtonEnableDelagete d = new ButtonEnableDelagete(changeButton12Enable);
+                ButtonEnableDelegate d = new ButtonEnableDelegate(changeButton12Enable);
                 MainWindow.Invoke(d, new object[] { val });
                 return;
             }
@@ -163,14 +163,14 @@ namespace WindowsApplication1
             COMWindow.button1.Enabled = val;
         }
 
-        private void UpdateProgerssBar(int value)
+        private void UpdateProgressBar(int value)
         {
             // The COM window may be closed; without this check a progress update would target a
             // disposed form.
             if (!MainWindow.Form2Open) return;
             if (COMWindow.progressBar1.InvokeRequired)
             {
-                IntParameterDelegate d = new IntParameterDelegate(UpdateProgerssBar);
+                IntParameterDelegate d = new IntParameterDelegate(UpdateProgressBar);
                 COMWindow.Invoke(d, new object[] { value });
                 return;
             }
@@ -235,11 +235,11 @@ namespace WindowsApplication1
             }         
         }
 
-        private void CloseCOMWIndow()
+        private void CloseCOMWindow()
         {
             if (COMWindow.InvokeRequired)
             {
-                NoParamDelegate d = new NoParamDelegate(CloseCOMWIndow);
+                NoParamDelegate d = new NoParamDelegate(CloseCOMWindow);
                 MainWindow.Invoke(d, new object[] { });
                 return;
             }   
@@ -264,7 +264,7 @@ namespace WindowsApplication1
             connectionACKTimeOut = 0;
 
             waitForConnection = false;
-            waitForCOnnectionCounter = 0;
+            waitForConnectionCounter = 0;
             connectionByte = 0x00;
 
 
@@ -278,7 +278,7 @@ namespace WindowsApplication1
             runningThread = new Thread(run);
             runningThread.Start();
         }
-        public void setCOMWIndowHandler(Form2 b)
+        public void setCOMWindowHandler(Form2 b)
         {
             COMWindow = b;
         }
@@ -296,12 +296,12 @@ namespace WindowsApplication1
 
                 if (waitForConnection == true)
                 {
-                    waitForCOnnectionCounter++;
+                    waitForConnectionCounter++;
                     // 200 ticks of about 100 ms give roughly 20 s. Halving the counter maps it to
                     // 0–99 on the progress bar.
-                    if (waitForCOnnectionCounter < 200)
+                    if (waitForConnectionCounter < 200)
                     {
-                        UpdateProgerssBar(waitForCOnnectionCounter / 2);
+                        UpdateProgressBar(waitForConnectionCounter / 2);
 
                         // When the expected byte arrives, reply "a" once and switch to waiting for
                         // the device's 0x62. The waitForConnectionACK flag stops the reply from
@@ -328,8 +328,8 @@ namespace WindowsApplication1
                         MainWindow.closeBlock = false;
                         changeButton12Enable(true);
                         TopMostMessageBox.Show("Nie wykryto urządzenia. Powtórz procedurę podłączenia.", "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        UpdateProgerssBar(0);
-                        waitForCOnnectionCounter = 0;
+                        UpdateProgressBar(0);
+                        waitForConnectionCounter = 0;
                         waitForConnection = false;
                         connectionByte = 0x00;
                         UpdateCOMWindowStatus("Nie połączony");
@@ -341,7 +341,7 @@ namespace WindowsApplication1
                 if (waitForConnectionACK == true)
                 {
                     connectionACKTimeOut++;
-                    // Blocks the loop, polling every 100 ms, until incommingData stores 0x62 or
+                    // Blocks the loop, polling every 100 ms, until incomingData stores 0x62 or
                     // the counter passes 90, which is about 9 s. The blink and transfer steps do
                     // not run during this wait.
                     while (connectionByte != 0x62)
@@ -355,9 +355,9 @@ namespace WindowsApplication1
                             MainWindow.closeBlock = false;
                             changeButton12Enable(true);
                             TopMostMessageBox.Show("Nie wykryto urządzenia. Powtórz procedurę podłączenia.", "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                            UpdateProgerssBar(0);                           
+                            UpdateProgressBar(0);                           
                             waitForConnection = false;
-                            waitForCOnnectionCounter = 0;
+                            waitForConnectionCounter = 0;
                             connectionByte = 0x00;
                             UpdateCOMWindowStatus("Nie połączony");
                             UpdateMainWindowStatus("Nie połączony");
@@ -376,11 +376,11 @@ namespace WindowsApplication1
                         MainWindow.closeBlock = false;
                         changeButton12Enable(true);
                         TopMostMessageBox.Show("Wykryto urzadzenie.", "Sukces", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        UpdateProgerssBar(0);
+                        UpdateProgressBar(0);
                         waitForConnection = false;
                         UpdateCOMWindowStatus("Połączony");
                         UpdateMainWindowStatus("Połączony");
-                        CloseCOMWIndow();
+                        CloseCOMWindow();
                         waitForConnectionACK = false;
                         connectionStatus = 1;
                         // Any exception while starting the read resets all link state and closes
@@ -461,7 +461,7 @@ namespace WindowsApplication1
                                 }
                                 MainWindow.closeBlock = false;
                                 changeButton12Enable(true);
-                                UpdateProgerssBar(0);                                                              
+                                UpdateProgressBar(0);                                                              
                                 waitForConnection = false;                                
                                 UpdateCOMWindowStatus("Nie połączony");
                                 UpdateMainWindowStatus("Nie połączony");
@@ -492,7 +492,7 @@ namespace WindowsApplication1
                                 UpdateMainWindowStatus("Połączony");
                                 UpdateMainWindowProgressBar(0);
                                 TopMostMessageBox.Show("Transmisja OK.", "Sukcess", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                                rs232.DataReceived += new SerialDataReceivedEventHandler(incommingData);
+                                rs232.DataReceived += new SerialDataReceivedEventHandler(incomingData);
                                 connectionByte = 0x00;
                                 sendingData = false; 
                             }
@@ -929,7 +929,7 @@ namespace WindowsApplication1
                         changeButton12Enable(true);
                         MainWindow.closeBlock = false;  
                         TopMostMessageBox.Show("Nie odczytano danych z układu. Przerywam połączenie.", "Bląd", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        UpdateProgerssBar(0);
+                        UpdateProgressBar(0);
                         waitForConnection = false;
                         UpdateMainWindowStatus("Nie połączony");
                         UpdateMainWindowProgressBar(0);
@@ -1036,7 +1036,7 @@ namespace WindowsApplication1
             MainWindow.closeBlock = true;
             COMWindow.COMcloseBlock = true;
             waitForConnection = true;
-            waitForCOnnectionCounter = 0;
+            waitForConnectionCounter = 0;
             connectionACKTimeOut = 0;
         }
 
@@ -1054,7 +1054,7 @@ namespace WindowsApplication1
             rs232.Open();
             // Opening the port attaches the handler once. The write sequence detaches it and
             // attaches it again when it finishes.
-            rs232.DataReceived += new SerialDataReceivedEventHandler(incommingData);
+            rs232.DataReceived += new SerialDataReceivedEventHandler(incomingData);
             SerialDataPoller.Start(rs232);
         }
 
@@ -1133,7 +1133,7 @@ namespace WindowsApplication1
                 dataFieldNum = 1;
                 senderState = 1;
                 HomeCRC[0] = 0x00;
-                rs232.DataReceived -= new SerialDataReceivedEventHandler(incommingData);
+                rs232.DataReceived -= new SerialDataReceivedEventHandler(incomingData);
                 UpdateMainWindowStatus("Zapis");
                 rs232.Write("z");
             }
@@ -1196,14 +1196,14 @@ namespace WindowsApplication1
             //metoda do czyszczenia danych wszytkich danych zwiazanych z rs232
 
             //variables
-            waitForCOnnectionCounter = 0;
+            waitForConnectionCounter = 0;
             waitForConnection = false;
             connectionByte = 0;
             sendingData = false;
             receivingData = false;
             waitForACK = false;
             waitForConnectionACK = false;
-            waitForCOnnectionCounter = 0;
+            waitForConnectionCounter = 0;
             waitForConnection = false;
             HomeCRC[0] = 0;
             connectionStatus = 0;
@@ -1222,7 +1222,7 @@ namespace WindowsApplication1
         /// whole 281-byte blocks, so a final partial block is left in the input until more bytes
         /// arrive. In the other modes it stores one byte in connectionByte for the loop to check.
         /// </summary>
-        private void incommingData(object sender, SerialDataReceivedEventArgs e)
+        private void incomingData(object sender, SerialDataReceivedEventArgs e)
         {
             if (receivingData)
             {
@@ -1234,14 +1234,14 @@ namespace WindowsApplication1
             if (waitForConnection || waitForConnectionACK)
             {
                 connectionByte = (byte)rs232.ReadByte();                     
-                addTestToRichBox(Convert.ToString(connectionByte));
-                addTestToRichBox("\n");
+                addTextToRichBox(Convert.ToString(connectionByte));
+                addTextToRichBox("\n");
             }
             if (sendingData)
             {
                 connectionByte = (byte)rs232.ReadByte();
-                addTestToRichBox(Convert.ToString(connectionByte));
-                addTestToRichBox("\n");
+                addTextToRichBox(Convert.ToString(connectionByte));
+                addTextToRichBox("\n");
             }
         }
 
@@ -1252,7 +1252,7 @@ namespace WindowsApplication1
             return connectionStatus;
         }
 
-        private void addTestToRichBox(string data)
+        private void addTextToRichBox(string data)
         {
             
         }
