@@ -30,9 +30,9 @@ namespace WindowsApplication1
         public byte[] page2 = new byte[512];
         public byte[] receive_buffer = new byte[6000];
 
-        public ConfDataStorage(Form1 a)
+        public ConfDataStorage(Form1 mainWindow)
         {
-            MainWindow = a;
+            MainWindow = mainWindow;
         }
 
         /// <summary>

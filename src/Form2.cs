@@ -25,9 +25,9 @@ namespace WindowsApplication1
         public ComboBox comboBox1;
         private Form1 MainWindow;
 
-        public Form2(Form1 a)
+        public Form2(Form1 mainWindow)
         {
-            MainWindow = a;
+            MainWindow = mainWindow;
             Text = "Połączenie z układem";
             ClientSize = new Size(300, 110);
 
@@ -44,8 +44,8 @@ namespace WindowsApplication1
             button1.Location = new Point(110, 45);
             button1.Click += new EventHandler(button1_Click);
 
-            toolStripStatusLabel2 = new ToolStripStatusLabel(a.toolStripStatusLabel2.Text);
-            toolStripStatusLabel2.ForeColor = a.toolStripStatusLabel2.ForeColor;
+            toolStripStatusLabel2 = new ToolStripStatusLabel(mainWindow.toolStripStatusLabel2.Text);
+            toolStripStatusLabel2.ForeColor = mainWindow.toolStripStatusLabel2.ForeColor;
             toolStripProgressBar1 = new ToolStripProgressBar();
             progressBar1 = toolStripProgressBar1.ProgressBar;
             statusStrip1 = new StatusStrip();

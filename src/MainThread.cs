@@ -28,7 +28,7 @@ namespace WindowsApplication1
         /// Pause in milliseconds before each short header; the page and checksum headers use 500 ms
         /// instead.
         /// </summary>
-        const int wait_1 = 50;
+        const int shortHeaderWait = 50;
              
         private Form1 MainWindow;
         private Form2 COMWindow;
@@ -250,7 +250,7 @@ namespace WindowsApplication1
         /// Creates the worker thread right away. The thread runs until stopThread clears
         /// threadCond, and rs232 stays null until openPort is called.
         /// </summary>
-        public MainThread(Form1 a)
+        public MainThread(Form1 mainWindow)
         {                         
             inputData = new char[2048];
             binaryInputData = new byte[2048];       
@@ -259,7 +259,7 @@ namespace WindowsApplication1
             dataFieldNum = 1;
 
 
-            MainWindow = a;
+            MainWindow = mainWindow;
             waitForConnectionACK = false;
             connectionACKTimeOut = 0;
 
@@ -278,9 +278,9 @@ namespace WindowsApplication1
             runningThread = new Thread(run);
             runningThread.Start();
         }
-        public void setCOMWindowHandler(Form2 b)
+        public void setCOMWindowHandler(Form2 comWindow)
         {
-            COMWindow = b;
+            COMWindow = comWindow;
         }
 
         /// <summary>
@@ -310,11 +310,10 @@ namespace WindowsApplication1
                         {
                             
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = new byte[1];  
-                            intBytes = characEncoder.GetBytes("a");
+                            byte[] replyBytes = characEncoder.GetBytes("a");
 
                          
-                            rs232.BaseStream.Write(intBytes, 0, 1);
+                            rs232.BaseStream.Write(replyBytes, 0, 1);
                             rs232.BaseStream.Flush();
                             waitForConnectionACK = true;
                             connectionACKTimeOut = 0;
@@ -505,20 +504,20 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_centrum);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_centrum);
                             // Field header: 0x0A and then the payload length. An empty number
                             // sends length 0x0B and 11 zero bytes in its place. A number longer
                             // than 255 bytes has its length truncated by the byte cast.
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
 
                             }
                             rs232.Write(dataToSend, 0, 2);
@@ -553,17 +552,17 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_1);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_1);
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
                             }
                             rs232.Write(dataToSend, 0, 2);
                             waitForACK = true;
@@ -591,17 +590,17 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_2);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_2);
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
 
                             }
                             rs232.Write(dataToSend, 0, 2);
@@ -630,17 +629,17 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_3);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_3);
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
 
                             }
                             rs232.Write(dataToSend, 0, 2);
@@ -668,17 +667,17 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_4);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_4);
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
 
                             }
                             rs232.Write(dataToSend, 0, 2);
@@ -705,17 +704,17 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             ASCIIEncoding characEncoder = new ASCIIEncoding();
-                            byte[] intBytes = characEncoder.GetBytes(MainWindow.Config.nr_BadanieStanuKonta);
+                            byte[] numberBytes = characEncoder.GetBytes(MainWindow.Config.nr_BadanieStanuKonta);
                             byte[] dataToSend = { 0x0A, 0x0B };
-                            if (intBytes.Length == 0)
+                            if (numberBytes.Length == 0)
                             {
                                 dataToSend[1] = 0x0B;
                             }
                             else
                             {
-                                dataToSend[1] = (byte)intBytes.Length;
+                                dataToSend[1] = (byte)numberBytes.Length;
                             }
                             rs232.Write(dataToSend, 0, 2);
                             waitForACK = true;
@@ -745,7 +744,7 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             // Fixed-length fields: masks take 4 bytes, limits 8, config bytes 2
                             // and language 1. The header length must match the count written.
                             byte[] dataToSend = { 0x0A, 0x04 };
@@ -766,29 +765,29 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             byte[] dataToSend = { 0x0A, 0x08 };
                             rs232.Write(dataToSend, 0, 2);
                             waitForACK = true;
                         }
                         if (senderState == 2)
                         {
-                            ushort[] dataBa = MainWindow.Config.limits_do_wyslania;
-                            byte[] datatoSend = new byte [8];
+                            ushort[] limits = MainWindow.Config.limits_do_wyslania;
+                            byte[] limitBytes = new byte [8];
 
                             // Each of the four ushort limits is sent high byte first. For example,
                             // 1000 (0x03E8) becomes 0x03, 0xE8.
-                            datatoSend[0] = (byte)(dataBa[0] >> 8);
-                            datatoSend[1] = (byte)(dataBa[0]);
-                            datatoSend[2] = (byte)(dataBa[1] >> 8);
-                            datatoSend[3] = (byte)(dataBa[1]);
-                            datatoSend[4] = (byte)(dataBa[2] >> 8);
-                            datatoSend[5] = (byte)(dataBa[2]);
-                            datatoSend[6] = (byte)(dataBa[3] >> 8);
-                            datatoSend[7] = (byte)(dataBa[3]);
+                            limitBytes[0] = (byte)(limits[0] >> 8);
+                            limitBytes[1] = (byte)(limits[0]);
+                            limitBytes[2] = (byte)(limits[1] >> 8);
+                            limitBytes[3] = (byte)(limits[1]);
+                            limitBytes[4] = (byte)(limits[2] >> 8);
+                            limitBytes[5] = (byte)(limits[2]);
+                            limitBytes[6] = (byte)(limits[3] >> 8);
+                            limitBytes[7] = (byte)(limits[3]);
 
-                            updateCRC(datatoSend);
-                            rs232.Write(datatoSend,0,8);
+                            updateCRC(limitBytes);
+                            rs232.Write(limitBytes,0,8);
                             senderState = 1;
                             dataFieldNum++;
                             UpdateMainWindowProgressBar(40);
@@ -798,7 +797,7 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             byte[] dataToSend = { 0x0A, 0x02 };
                             rs232.Write(dataToSend, 0, 2);
                             waitForACK = true;
@@ -816,7 +815,7 @@ namespace WindowsApplication1
                     {
                         if (senderState == 1)
                         {
-                            Thread.Sleep(wait_1);
+                            Thread.Sleep(shortHeaderWait);
                             byte[] dataToSend = { 0x0A, 0x01 };
                             rs232.Write(dataToSend, 0, 2);
                             waitForACK = true;
