@@ -122,7 +122,7 @@ namespace WindowsApplication1
                 { 
                 MainWindow.Invoke(d, new object[] { val });
                 }
-                catch (Exception e)
+                catch
                 {
 
                 }
@@ -919,7 +919,7 @@ namespace WindowsApplication1
                     }
                     // Read progress as a percentage of 1686 bytes. For example, 843 received shows
                     // 50.
-                    UpdateMainWindowProgressBar((int)(((float)receivingDataCounter*100) / 1686));
+                    UpdateMainWindowProgressBar(receivingDataCounter * 100 / 1686);
 
                     // About 12 s (120 ticks) without reaching 1686 bytes aborts the read and drops
                     // the connection.
