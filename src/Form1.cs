@@ -6,7 +6,7 @@ namespace WindowsApplication1
 {
     /// <summary>
     /// The main window: the editors for what the write sends, the buttons that start MainThread's
-    /// jobs, and the status strip that MainThread updates.
+    /// work, and the status strip that MainThread updates.
     /// </summary>
     public class Form1 : Form
     {

@@ -5,7 +5,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The device jobs, run from the windows over a pty, with the device stand-in on its other end.
+    /// Connect, read, write, remote learning and disconnect, run from the windows over a pty, with
+    /// the device stand-in on its other end.
     /// </summary>
     public class DeviceTests
     {

@@ -48,7 +48,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Each_job_refuses_while_not_connected_and_the_write_takes_the_editors_first()
+        public void Each_button_refuses_while_not_connected_and_the_write_takes_the_editors_first()
         {
             using (App app = new App())
             {
